@@ -86,6 +86,11 @@ namespace LunarLauncher {
                 Reject(() => Game.Arguments(root, list.Accounts.Single(x => !x.Valid), 4096, root), "Expired login rejected");
                 // 1 MB is expected to fall below the accepted RAM range.
                 Reject(() => Game.Arguments(root, valid, 1, root), "Invalid RAM rejected");
+                // A launcher release that is not newer than 1.0.1 is declined before anything is
+                // downloaded or copied; a version that doesn't parse throws.
+                Paths.Root = root;
+                Assert(!SelfUpdate.Check(new Release { Version = "1.0.1" }, _ => {}, () => {}).GetAwaiter().GetResult() && !Directory.Exists(Path.Combine(root, "downloads")) && !Directory.Exists(Path.Combine(root, "updater")), "Launcher update declined when not newer");
+                Reject(() => SelfUpdate.Check(new Release { Version = "not-a-version" }, _ => {}, () => {}).GetAwaiter().GetResult(), "Unparsable launcher version rejected");
                 Console.WriteLine("PASS: " + checks + " account import/expiry, read-only credentials, JVM arguments, update manifest, zip boundary and atomic replacement checks; no game started.");
                 return 0;
             } catch (Exception error) { Console.Error.WriteLine("FAIL: " + error.Message); return 1; }
@@ -106,6 +111,10 @@ namespace LunarLauncher {
                 // A second install of the same release must return the same folder without calling
                 // progress; the throwing callback turns any redownload into a failure.
                 Assert(await UpdateFeed.InstallGame(feed.Game, _ => { throw new Exception("Unexpected redownload"); }) == game, "Already installed game verifies without download");
+                // A download whose digest differs from the manifest's is refused and never cached.
+                var forged = new Release { Version = "forged-test", Url = feed.Game.Url, Sha256 = new string('0', 64), Size = feed.Game.Size };
+                var refused = false; try { await UpdateFeed.Download(forged, _ => {}); } catch (Exception) { refused = true; }
+                Assert(refused && !File.Exists(Path.Combine(Paths.Root, "downloads", forged.Sha256 + ".download")), "Download with a wrong digest refused");
                 if (seedPackage != null) {
                     // The seed must hash to the live feed digest; any other file could not pass as
                     // a complete verified package.
