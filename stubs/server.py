@@ -4,7 +4,7 @@
 # has Mono trust. At its start it builds the stand-in game package from stubs/Main.java, writes the manifest
 # with the real sha256 and size of each file it serves, and serves them from build/server/.
 # Usage: server.py LAUNCHER_EXE [LAUNCHER_VERSION, 1.0.1 unless told another]
-import functools, hashlib, http.server, json, os, shutil, ssl, subprocess, sys, zipfile
+import functools, hashlib, http.server, json, os, shutil, ssl, subprocess, sys, uuid, zipfile
 
 stubs = os.path.dirname(os.path.abspath(__file__))
 build = os.path.join(stubs, "..", "build")
@@ -18,7 +18,9 @@ server = http.server.ThreadingHTTPServer(("127.0.0.1", 48443), handler)
 cert, key = os.path.join(build, "cert.pem"), os.path.join(build, "key.pem")
 if not os.path.exists(cert):
     subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650", "-keyout", key, "-out", cert,
-                    "-subj", "/CN=localhost", "-addext", "subjectAltName=DNS:localhost,IP:127.0.0.1"], check=True, capture_output=True)
+                    # A subject of its own keeps Mono's store, which names files by subject, from
+                    # mixing it up with an earlier stand-in certificate.
+                    "-subj", "/CN=localhost/O=Stand-in update server " + uuid.uuid4().hex, "-addext", "subjectAltName=DNS:localhost,IP:127.0.0.1"], check=True, capture_output=True)
 # cert-sync makes Mono's store hold exactly the bundle it is given, so the system's authorities go
 # with it; as root into the machine's store, else into the user's.
 trust = os.path.join(build, "trust.pem")
