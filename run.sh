@@ -15,9 +15,9 @@ until [ -f build/server/manifest.json ]; do kill -0 $server; sleep 1; done
 if [ "${1:-}" = test ]; then
     mono "$exe" --check-install "$(mktemp -d)" build/server/game.zip
 else
-    mono "$exe"
-    # A launcher that updated itself is restarted by its helper; the server stops so the restarted
-    # build does not update again, and the script waits for it.
+    # A launcher that updates itself ends at once (killed) and is restarted by its helper; the
+    # server stops so the restarted build does not update again, and the script waits for it.
+    mono "$exe" || true
     kill $server
     while pgrep -f LunarLauncher.exe >/dev/null; do sleep 1; done
 fi

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
@@ -42,7 +43,9 @@ public sealed class MainForm : Form
         {
             feed = await UpdateFeed.Fetch();
             notes.Text = feed.Notes;
-            await SelfUpdate.Check(feed.Launcher, p => progress.Value = p, () => { status.Text = "Installing the launcher update; the launcher restarts when it is done."; Enabled = false; });
+            // The launcher ends as soon as the helper is started: under Mono the helper's parent
+            // check passes only when this process is already gone.
+            await SelfUpdate.Check(feed.Launcher, p => progress.Value = p, () => { status.Text = "Installing the launcher update; the launcher restarts when it is done."; Enabled = false; Process.GetCurrentProcess().Kill(); });
         }
         catch (Exception error) { status.Text = (status.Text + (feed == null ? " The update manifest could not be fetched: " : " The launcher update failed: ") + error.Message).Trim(); }
     }
