@@ -62,10 +62,8 @@ public sealed class UpdateFeed
     public static async Task<string> InstallGame(Release release, Action<int> progress)
     {
         var folder = Folder(release.Version);
-        bool installed;
-        try { LunarLauncher.Game.Verify(folder); installed = true; }
-        catch (Exception) { installed = false; }
-        if (!installed)
+        try { LunarLauncher.Game.Verify(folder); }
+        catch (Exception)
         {
             // A missing or damaged release is extracted again from the verified package.
             var package = await Download(release, progress);
