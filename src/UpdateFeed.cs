@@ -30,7 +30,6 @@ public sealed class UpdateFeed
 
     public static async Task<string> Download(Release release, Action<int> progress)
     {
-        if (!Files.HashValid(release.Sha256)) throw new InvalidDataException("Invalid SHA-256 digest for " + release.Url);
         var target = Path.Combine(Paths.Root, "downloads", release.Sha256 + ".download");
         // A complete verified download is reused with no request and no progress.
         if (File.Exists(target) && new FileInfo(target).Length == release.Size && Files.Hash(target) == release.Sha256) return target;
