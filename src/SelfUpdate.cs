@@ -21,8 +21,7 @@ public static class SelfUpdate
         var helper = Path.Combine(directory, "LunarLauncher.exe");
         File.Copy(Application.ExecutablePath, helper);
         string[] args = ["--apply-update", Process.GetCurrentProcess().Id.ToString(), source, Application.ExecutablePath, release.Sha256];
-        var psi = new ProcessStartInfo(helper, string.Join(" ", args.Select(Game.Quote))) { UseShellExecute = false, CreateNoWindow = true };
-        Process.Start(psi);
+        Process.Start(new ProcessStartInfo(helper, string.Join(" ", args.Select(Game.Quote))) { UseShellExecute = false, CreateNoWindow = true });
         readyToExit();
         // The launcher exits so the helper's wait on this process id can finish.
         Application.Exit();
