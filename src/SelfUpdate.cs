@@ -11,8 +11,8 @@ public static class SelfUpdate
 {
     public static async Task<bool> Check(Release release, Action<int> progress, Action readyToExit)
     {
-        if (!Version.TryParse(release.Version, out var latest) || !Version.TryParse("1.0.1", out var current)) throw new InvalidDataException("Invalid launcher version.");
-        if (latest <= current) return false;
+        if (!Version.TryParse(release.Version, out var latest)) throw new InvalidDataException("Invalid launcher version.");
+        if (latest <= new Version("1.0.1")) return false;
         var source = await UpdateFeed.Download(release, progress);
         // A unique folder per update lets the helper copy run while the launcher's own executable
         // is overwritten.
