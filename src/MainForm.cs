@@ -45,7 +45,7 @@ public sealed class MainForm : Form
             notes.Text = feed.Notes;
             // The launcher ends as soon as the helper is started: under Mono the helper's parent
             // check passes only when this process is already gone.
-            await SelfUpdate.Check(feed.Launcher, p => progress.Value = p, () => { status.Text = "Installing the launcher update; the launcher restarts when it is done."; Enabled = false; Process.GetCurrentProcess().Kill(); });
+            await SelfUpdate.Check(feed.Launcher, p => progress.Value = p, () => Process.GetCurrentProcess().Kill());
         }
         catch (Exception error) { status.Text = (status.Text + (feed == null ? " The update manifest could not be fetched: " : " The launcher update failed: ") + error.Message).Trim(); }
     }
